@@ -170,9 +170,19 @@ public class PluginTests
         foreach (string paw in new[] { "LHand", "RHand", "LToeA1", "RToeA1" })
             Assert.True(Quaternion.Angle(model.transform.rotation * Find(Scene.Prefab(model), paw).rotation, Find(model, paw).rotation) < 0.5f);
 
+        Quaternion head = Find(model, "Head").rotation;
+
+        // A body that the animation turned faces the walk again, at its rest pose.
+        Transform waist = Find(model, "Waist");
+        waist.localRotation = Quaternion.Euler(20f, 40f, 0f);
+        scene.Suit.LateUpdate();
+        Assert.True(Quaternion.Angle(model.transform.rotation * Find(Scene.Prefab(model), "Waist").rotation, waist.rotation) < 0.1f);
+
+        // Off: the animation's own pose, whose head the pose kept.
         Set("Body", "Four-legged pose", false);
         scene.Run(1);
         Assert.Equal(10f, Pitch(model, "Spine1"), 2);
+        Assert.True(Quaternion.Angle(head, Find(model, "Head").rotation) < 0.1f);
     }
 
     [Fact]
@@ -246,10 +256,15 @@ public class PluginTests
         Near(Vector3.one, hat.transform.localScale);
 
         Set("Cosmetics.Face", "Show", false);
-        Set("Cosmetics.Hat", "Show", false);
         scene.Wear("Renamon");
         scene.Run(1);
         Assert.False(glasses.gameObject.activeSelf);
+        Assert.True(hat.gameObject.activeSelf);
+
+        scene.TakeOff();
+        Set("Cosmetics.Hat", "Show", false);
+        scene.Wear("Renamon");
+        scene.Run(1);
         Assert.False(hat.gameObject.activeSelf);
         Near(Find(scene.Suit.replacementModel, "Head").position, hat.transform.position);
 
