@@ -247,7 +247,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public Vector3 TransformPoint(Vector3 p)
