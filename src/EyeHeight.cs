@@ -50,11 +50,8 @@ namespace PelroMex
 
         public void Update()
         {
-            PlayerControllerB pc = body.controller;
             // The same test as HideVisor: the setting is on and the wearer is the local, living player.
-            bool mine = enabled != null && enabled.Value && pc != null && !pc.isPlayerDead
-                     && GameNetworkManager.Instance != null && pc == GameNetworkManager.Instance.localPlayerController;
-            if (mine) active = this; else Restore();
+            if (enabled != null && enabled.Value && HideVisor.IsLocalLiving(body.controller)) active = this; else Restore();
         }
 
         internal void Lower()

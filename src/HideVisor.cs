@@ -37,8 +37,7 @@ namespace PelroMex
             PlayerControllerB pc = body.controller;
             // The instance acts only when the setting is on, the owner is alive, and the owner is
             // the local player controller with a visor.
-            bool mine = enabled != null && enabled.Value && pc != null && !pc.isPlayerDead && pc.localVisor != null
-                     && GameNetworkManager.Instance != null && pc == GameNetworkManager.Instance.localPlayerController;
+            bool mine = enabled != null && enabled.Value && IsLocalLiving(pc) && pc.localVisor != null;
             if (!mine) { Restore(); return; }
 
             // The old visor's renderers are restored before the new visor's renderers are cached.
@@ -53,6 +52,13 @@ namespace PelroMex
             // again on the next Update.
             foreach (Renderer r in renderers)
                 if (r != null && r.enabled) { r.enabled = false; hidden.Add(r); }
+        }
+
+        // True for the local player controller while it is alive. EyeHeight uses the same test.
+        internal static bool IsLocalLiving(PlayerControllerB pc)
+        {
+            return pc != null && !pc.isPlayerDead
+                && GameNetworkManager.Instance != null && pc == GameNetworkManager.Instance.localPlayerController;
         }
 
         public void Restore()
