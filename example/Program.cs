@@ -53,7 +53,9 @@ static class Program
         scene.TakeOff();
         scene.Frame();
         Console.WriteLine("-- suit taken off");
-        PutBack(scene);
+        View(scene);
+        foreach (CosmeticInstance c in Cosmetics(scene.Player)) Console.WriteLine($"cosmetic {c.cosmeticId}: scale {c.transform.localScale}");
+        foreach (GrabbableObject item in scene.Items) Console.WriteLine($"{Part(item).name}: scale {Part(item).localScale}");
         return 0;
     }
 
@@ -115,30 +117,23 @@ static class Program
         foreach (CosmeticInstance c in Cosmetics(pc))
             Console.WriteLine($"cosmetic {c.cosmeticId} ({c.cosmeticType}): " +
                 (c.gameObject.activeSelf ? $"{Where(model, c.transform.position)}, scale {c.transform.localScale}" : "hidden"));
-        PutBack(scene);
+        View(scene);
         foreach (GrabbableObject item in scene.Items)
-        {
-            Transform t = item is JetpackItem jetpack ? jetpack.backPart : item.transform;
             if (item is JetpackItem || item is BeltBagItem)
-                Console.WriteLine($"{t.name}: {Where(model, t.position)}, scale {t.localScale}");
-        }
+                Console.WriteLine($"{Part(item).name}: {Where(model, Part(item).position)}, scale {Part(item).localScale}");
     }
 
-    // What the visor, the camera and the cosmetics' scales show, with or without the suit.
-    static void PutBack(Scene scene)
+    // What the visor and the camera show, with or without the suit.
+    static void View(Scene scene)
     {
         PlayerControllerB pc = scene.Player;
         Renderer[] visor = pc.localVisor.GetComponentsInChildren<Renderer>(true);
         Console.WriteLine($"visor renderers on: {visor.Count(r => r.enabled)}/{visor.Length}; " +
             $"camera {pc.cameraContainerTransform.position.y - pc.transform.position.y:F3} above the floor");
-        if (scene.Suit != null) return;
-        foreach (CosmeticInstance c in Cosmetics(pc)) Console.WriteLine($"cosmetic {c.cosmeticId}: scale {c.transform.localScale}");
-        foreach (GrabbableObject item in scene.Items)
-        {
-            Transform t = item is JetpackItem jetpack ? jetpack.backPart : item.transform;
-            Console.WriteLine($"{t.name}: scale {t.localScale}");
-        }
     }
+
+    // The part of an item that is placed: a jetpack's back part, else the item itself.
+    static Transform Part(GrabbableObject item) => item is JetpackItem jetpack ? jetpack.backPart : item.transform;
 
     static IEnumerable<CosmeticInstance> Cosmetics(PlayerControllerB pc) =>
         pc.GetComponent<CosmeticApplication>()?.spawnedCosmetics ?? new List<CosmeticInstance>();
