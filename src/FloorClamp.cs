@@ -48,14 +48,14 @@ namespace PelroMex
 
             // GroupBy keeps only the first transform of each name, so duplicate bone names in the
             // prefab do not make ToDictionary throw.
-            Dictionary<string, Transform> pb = prefab.GetComponentsInChildren<Transform>(true)
+            Dictionary<string, Transform> prefabBones = prefab.GetComponentsInChildren<Transform>(true)
                 .GroupBy(t => t.name).ToDictionary(g => g.Key, g => g.First());
             // Foot heights are read in the prefab root's frame. A model foot with no same-named
             // prefab bone gives NaN and is dropped.
-            var diffs = feet.Select(f => pb.TryGetValue(f.name, out Transform p) ? prefab.transform.InverseTransformPoint(p.position).y : float.NaN)
+            var restHeights = feet.Select(f => prefabBones.TryGetValue(f.name, out Transform p) ? prefab.transform.InverseTransformPoint(p.position).y : float.NaN)
                 .Where(y => !float.IsNaN(y)).ToList();
             // Lowest bind-pose foot height in the prefab's own frame.
-            restLocal = diffs.Count > 0 ? diffs.Min() : 0f;
+            restLocal = restHeights.Count > 0 ? restHeights.Min() : 0f;
             if (hips == null || feet.Length == 0)
                 Plugin.Log.LogWarning($"FloorClamp on {model.name}: no humanoid hips/feet");
         }
@@ -88,7 +88,7 @@ namespace PelroMex
 
             // This is the height of the lowest foot above the player root, which stands for the
             // floor. For example, a toe at 1.12 and a root at 1.02 give 0.10.
-            float deficit = feet.Min(f => f.position.y) - pc.transform.position.y;
+            float gap = feet.Min(f => f.position.y) - pc.transform.position.y;
             // TransformVector applies the model's rotation and scale to the rest height. For
             // example, a restLocal of 0.08 on a model scaled 0.5 seeds a baseline of 0.04.
             if (float.IsNaN(baseline)) baseline = model.transform.TransformVector(Vector3.up * restLocal).y;
@@ -99,11 +99,11 @@ namespace PelroMex
             {
                 if (standingSince < 0f) standingSince = Time.time;
                 else if (Time.time - standingSince > 0.5f)
-                    baseline = Mathf.Lerp(baseline, deficit, 1f - Mathf.Exp(-Time.deltaTime / 1f));
+                    baseline = Mathf.Lerp(baseline, gap, 1f - Mathf.Exp(-Time.deltaTime / 1f));
             }
 
-            float push = baseline - deficit;
-            // For example, a baseline of 0.10 and a deficit of 0.04 raise the hips by 0.06. Gaps
+            float push = baseline - gap;
+            // For example, a baseline of 0.10 and a gap of 0.04 raise the hips by 0.06. Lifts
             // of 0.005 or less are ignored, and the hips are only ever moved up, never down.
             if (push > 0.005f) hips.position += Vector3.up * push;
         }
