@@ -3,6 +3,7 @@
  * body. It turns them back on when the condition ends. Update hides them, and Restore re-enables
  * exactly the renderers that this instance turned off.
  */
+using System.Collections.Generic;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
 using ModelReplacement;
@@ -28,7 +29,7 @@ namespace PelroMex
         /// Only renderers this instance disabled are listed here. Restore therefore leaves
         /// renderers that were already off alone.
         /// </summary>
-        private readonly System.Collections.Generic.List<Renderer> hidden = new System.Collections.Generic.List<Renderer>();
+        private readonly List<Renderer> hidden = new List<Renderer>();
 
         public HideVisor(BodyReplacementBase body) { this.body = body; }
 

@@ -60,8 +60,8 @@ namespace PelroMex
 
             // Each patch class gets its own Harmony ID, so the two sets of patches are registered
             // separately.
-            new Harmony("Wee.SelvoRio.eyeheight").PatchAll(typeof(EyeHeightPatches));
-            new Harmony("Wee.SelvoRio.eyedrop").PatchAll(typeof(EyeHeightDropPatch));
+            new Harmony(GUID + ".eyeheight").PatchAll(typeof(EyeHeightPatches));
+            new Harmony(GUID + ".eyedrop").PatchAll(typeof(EyeHeightDropPatch));
 
             FloorClamp.Bind(Config);
             ItemAnchors.Bind(Config);
@@ -97,7 +97,7 @@ namespace PelroMex
             {
                 // A missing resource leaves MainAssetBundle null. This message goes to the
                 // console, not the BepInEx log.
-                if (bundle == null) { Console.WriteLine("[SelvoRio] embedded resource zensalorbundle not found"); return; }
+                if (bundle == null) { Console.WriteLine($"[{Plugin.NAME}] embedded resource {mainAssetBundleName} not found"); return; }
                 MainAssetBundle = AssetBundle.LoadFromStream(bundle);
             }
         }
@@ -111,6 +111,5 @@ namespace PelroMex
         public (string, string)[] MirrorCopy;
         public (string upper, string carrier, string layout)[] FrontLegs;
         public string[] HindPaws;
-        public QuadrupedSpec() { }
     }
 }
