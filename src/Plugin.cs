@@ -109,7 +109,7 @@ namespace PelroMex
         public string[] KeepWorld;
         public string Body;
         public (string, string)[] MirrorCopy;
-        public (string upper, string carrier, string layout)[] FrontLegs;
+        public (string upper, string lower, string paw)[] FrontLegs;
         public string[] HindPaws;
     }
 }

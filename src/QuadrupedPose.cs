@@ -68,15 +68,15 @@ static class QuadrupedPose {
                 f.localRotation = RestLocal(front) * Quaternion.Inverse(RestLocal(hind)) * h.localRotation;
 
         // 5. Each front leg pitches about the body's right axis until its paw is down at the lower
-        // hind paw's height; the carrier between keeps its copied bend.
+        // hind paw's height; the lower bone between keeps its copied bend.
         Transform[] hindPaws = spec.HindPaws.Select(Bone).Where(t => t != null).ToArray();
         if (body != null && hindPaws.Length > 0)
-            foreach ((string upper, string carrier, string layout) in spec.FrontLegs)
-                if (Bone(upper) is Transform u && Bone(layout) is Transform paw)
-                    Reach(u, paw, body.right, hindPaws.Min(p => p.position.y));
+            foreach ((string upper, string lower, string paw) in spec.FrontLegs)
+                if (Bone(upper) is Transform u && Bone(paw) is Transform end)
+                    Reach(u, end, body.right, hindPaws.Min(p => p.position.y));
 
         // 6. The paws stand level with the model.
-        foreach (string name in spec.FrontLegs.Select(l => l.layout).Concat(spec.HindPaws))
+        foreach (string name in spec.FrontLegs.Select(l => l.paw).Concat(spec.HindPaws))
             if (Bone(name) is Transform t) t.rotation = model.transform.rotation * RestRoot(name);
 
         // 7. The head and fake arms get back what the animation gave them.
