@@ -168,7 +168,7 @@ static class CosmeticTuning {
     /// Parsed on every call: trimmed, lowercased, blanks dropped. An empty setting gives an empty
     /// set.
     /// </summary>
-    static HashSet<string> List(ConfigEntry<string> e) => new(
+    static HashSet<string> ParseList(ConfigEntry<string> e) => new(
         e.Value.Split(',').Select(x => x.Trim().ToLowerInvariant()).Where(x => x.Length > 0));
 
     internal static bool IsFace(string id) {
@@ -177,10 +177,10 @@ static class CosmeticTuning {
         string lid = id.ToLowerInvariant();
         // The never-face list wins over everything else. Keywords match substrings:
         // "cool.sunglasses" contains "glasses" and goes to Face, as does any id containing "eye".
-        face = !List(hatIds).Contains(lid)
+        face = !ParseList(hatIds).Contains(lid)
             && (BuiltinFaceIds.Contains(lid)
-                || List(faceIds).Contains(lid)
-                || List(faceKeywords).Any(lid.Contains));
+                || ParseList(faceIds).Contains(lid)
+                || ParseList(faceKeywords).Any(lid.Contains));
         faceCache[id] = face;
         Plugin.Log.LogInfo("Cosmetic '" + id + "': head cosmetic -> " + (face ? "FACE" : "hat") + " anchor");
         return face;

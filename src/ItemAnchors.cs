@@ -241,12 +241,12 @@ namespace PelroMex
                             Vector3 wornSlot = wornRot * worn.itemProperties.positionOffset;
                             // The final position is the bone position plus the scaled slot offset
                             // plus the item's own scaled position offset.
-                            Vector3 item = e.beltBag.position + spineLocalSlot
+                            Vector3 itemPosition = e.beltBag.position + spineLocalSlot
                                 + newRot * Vector3.Scale(sR, wornSlot);
 
                             Remember(worn.transform);
                             worn.transform.rotation = newRot * itemRot;
-                            worn.transform.position = item;
+                            worn.transform.position = itemPosition;
                             worn.transform.localScale = Vector3.Scale(scaled[worn.transform], AxisScale(sR, itemRot));
                             placed.Add(worn.transform);
                             Diag("belt bag", worn.transform, e.beltBag, s);
