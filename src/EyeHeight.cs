@@ -35,8 +35,8 @@ namespace PelroMex
 
         internal PlayerControllerB player => body.controller;
 
-        // The camera container's height above the player's root, less the model's head height above
-        // it. A model with no Head bone has no drop.
+        // How far the camera container stands above the model's head. A model with no Head bone has
+        // no drop.
         public EyeHeight(BodyReplacementBase body, GameObject model)
         {
             this.body = body;
@@ -44,8 +44,7 @@ namespace PelroMex
             Transform head = anim != null && anim.isHuman ? anim.GetBoneTransform(HumanBodyBones.Head) : null;
             PlayerControllerB pc = body.controller;
             if (head == null || pc == null || pc.cameraContainerTransform == null) return;
-            float root = pc.transform.position.y;
-            drop = Mathf.Max(0f, (pc.cameraContainerTransform.position.y - root) - (head.position.y - root));
+            drop = Mathf.Max(0f, pc.cameraContainerTransform.position.y - head.position.y);
         }
 
         public void Update()
