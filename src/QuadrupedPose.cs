@@ -70,10 +70,12 @@ static class QuadrupedPose {
         // 5. Each front leg pitches about the body's right axis until its paw is down at the lower
         // hind paw's height; the lower bone between keeps its copied bend.
         Transform[] hindPaws = spec.HindPaws.Select(Bone).Where(t => t != null).ToArray();
-        if (body != null && hindPaws.Length > 0)
+        if (body != null && hindPaws.Length > 0) {
+            float ground = hindPaws.Min(p => p.position.y);
             foreach ((string upper, string lower, string paw) in spec.FrontLegs)
                 if (Bone(upper) is Transform u && Bone(paw) is Transform end)
-                    Reach(u, end, body.right, hindPaws.Min(p => p.position.y));
+                    Reach(u, end, body.right, ground);
+        }
 
         // 6. The paws stand level with the model.
         foreach (string name in spec.FrontLegs.Select(l => l.paw).Concat(spec.HindPaws))
